@@ -62,9 +62,10 @@ namespace NekoSpec {
             Match m = Regex.Match(name ?? "", @"\bi[3579]-(\d{4,5})", RegexOptions.IgnoreCase);
             if (m.Success) {
                 string n = m.Groups[1].Value;
-                // A five-digit model number takes its first two digits as the generation, so
-                // i7-12700 gives 12. Four digits take the first digit, so i5-8250U gives 8.
-                return n.Length == 5 ? int.Parse(n.Substring(0, 2)) : int.Parse(n.Substring(0, 1));
+                // A five-digit model number, or a four-digit one that begins with 1, takes its first
+                // two digits as the generation, so i7-12700 gives 12 and i7-1165G7 gives 11. Other
+                // four digits take the first digit, so i5-8250U gives 8.
+                return n.Length == 5 || n[0] == '1' ? int.Parse(n.Substring(0, 2)) : int.Parse(n.Substring(0, 1));
             }
             // Every name in this naming scheme is reported as generation 14.
             m = Regex.Match(name ?? "", @"Core\s*(?:Ultra\s*)?[3579]\s*(\d)\d{2}", RegexOptions.IgnoreCase);

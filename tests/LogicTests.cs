@@ -35,9 +35,11 @@ namespace NekoSpec.Tests
         {
             Assert.Equal(8, Logic.IntelGen("Intel Core i5-8250U"));
             Assert.Equal(12, Logic.IntelGen("12th Gen Intel Core i7-12700"));
+            Assert.Equal(11, Logic.IntelGen("11th Gen Intel(R) Core(TM) i7-1165G7 @ 2.80GHz"));
             Assert.Equal(14, Logic.IntelGen("Intel Core Ultra 7 155H"));
             Assert.Null(Logic.IntelGen("Intel Celeron N4020"));
             Assert.False(Logic.Win11Cpu("Intel Core i7-7700"));
+            Assert.True(Logic.Win11Cpu("11th Gen Intel(R) Core(TM) i7-1165G7 @ 2.80GHz"));
             Assert.True(Logic.Win11Cpu("AMD Ryzen 5 3600"));
             Assert.False(Logic.Win11Cpu("AMD Ryzen 7 1700"));
             Assert.True(Logic.Win11Cpu("AMD Ryzen AI 9 HX 370"));
