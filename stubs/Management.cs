@@ -41,14 +41,15 @@ namespace System.Management
             foreach (var raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     cur = string.Equals(line.Substring(1, line.Length - 2), cls, StringComparison.OrdinalIgnoreCase)
                         ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) : null;
                     if (cur != null) list.Add(cur);
                 }
-                else if (cur != null && line.Contains("="))
-                    cur[line.Substring(0, line.IndexOf('='))] = line.Substring(line.IndexOf('=') + 1);
+                else if (cur != null && eq >= 0)
+                    cur[line.Substring(0, eq)] = line.Substring(eq + 1);
             }
             return list;
         }
