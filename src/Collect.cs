@@ -265,9 +265,9 @@ namespace NekoSpec
                     .OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\TargetVersionUpgradeExperienceIndicators"))
                 {
                     if (root == null) return null;
-                    // Only GE* and NI* subkeys are read, in descending ordinal order. The first
-                    // one with a non-empty UpgEx wins.
-                    foreach (var name in root.GetSubKeyNames().Where(x => x.StartsWith("GE") || x.StartsWith("NI")).OrderByDescending(x => x, StringComparer.Ordinal))
+                    // Only GE* and NI* subkeys are read, newest release first (ordered by the part
+                    // after the family prefix, such as 24H2). The first one with a non-empty UpgEx wins.
+                    foreach (var name in root.GetSubKeyNames().Where(x => x.StartsWith("GE") || x.StartsWith("NI")).OrderByDescending(x => x.Substring(2), StringComparer.Ordinal))
                     using (var k = root.OpenSubKey(name))
                     {
                         string upg = k == null ? null : Convert.ToString(k.GetValue("UpgEx"));
