@@ -206,8 +206,8 @@ namespace NekoSpec {
             Thread.Sleep(1600);
             Application.DoEvents();
             // アプリが食べているメモリ
-            long kb = Process.GetCurrentProcess().WorkingSet64 / 1048576;
-            Console.WriteLine("メモリ " + kb + " MB");
+            long mb = Process.GetCurrentProcess().WorkingSet64 / 1048576;
+            Console.WriteLine("メモリ " + mb + " MB");
             using (Bitmap bmp = new Bitmap(app.Width, app.Height)) { app.DrawToBitmap(bmp, new Rectangle(0, 0, app.Width, app.Height)); bmp.Save(Path.Combine(args[1], "pc_spec.png")); }
             app.Close();
             Console.WriteLine(ng == 0 ? "ALL OK" : "NG " + ng);
