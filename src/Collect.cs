@@ -243,13 +243,13 @@ namespace NekoSpec
             }
 
             // 要約
-            var pc = phys.FirstOrDefault();
+            var disk = phys.FirstOrDefault();
             var parts = new[]
             {
                 windows,
                 NekoSpec.Logic.CpuName(cname).Split('（')[0].Replace("Intel ", "").Replace("AMD ", ""),
                 "メモリ " + NekoSpec.Logic.Size(totalB > 0 ? totalB : (double)ms.total),
-                pc != null ? NekoSpec.Logic.DiskKind((int)L(pc, "MediaType"), (int)L(pc, "BusType")).Split('（', '・')[0] + " " + NekoSpec.Logic.RetailSize(L(pc, "Size")) : ""
+                disk != null ? NekoSpec.Logic.DiskKind((int)L(disk, "MediaType"), (int)L(disk, "BusType")).Split('（', '・')[0] + " " + NekoSpec.Logic.RetailSize(L(disk, "Size")) : ""
             };
             // Empty parts, such as a missing disk, are left out so no doubled separators appear.
             r.Summary = string.Join("　", parts.Where(x => x.Length > 0));
