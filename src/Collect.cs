@@ -184,7 +184,7 @@ namespace NekoSpec
             // バッテリー
             var bs = Q("root\\wmi", "SELECT DesignedCapacity FROM BatteryStaticData").FirstOrDefault();
             var bf = Q("root\\wmi", "SELECT FullChargedCapacity FROM BatteryFullChargedCapacity").FirstOrDefault();
-            int? health = (bs != null && bf != null) ? NekoSpec.Logic.BatteryHealth(L(bs, "DesignedCapacity"), L(bf, "FullChargedCapacity")) : (int?)null;
+            int? health = (bs != null && bf != null) ? NekoSpec.Logic.BatteryHealth(L(bs, "DesignedCapacity"), L(bf, "FullChargedCapacity")) : null;
             var pw = SystemInformation.PowerStatus;
             if (pw.BatteryChargeStatus != BatteryChargeStatus.NoSystemBattery && pw.BatteryChargeStatus != BatteryChargeStatus.Unknown)
             {
@@ -227,7 +227,7 @@ namespace NekoSpec
             chk("CPU", ok, "対応している世代", ok == null ? "型番ごとに違うので、Microsoft の対応CPU一覧で確かめてください" : "対応していない世代（第8世代より前・Ryzen 1000 など）");
             chk("TPM", tpmRc == 0 ? ti.tpmVersion == 2 : (bool?)null, "TPM 2.0 あり", tpmRc == 0 ? "TPM 1.2（2.0 が必要）" : "見つかりません（BIOS の設定で「fTPM」「PTT」を有効にすると出ることがあります）");
             chk("起動のしかた", fw == 2, "UEFI", fw == 1 ? "古い BIOS 方式（UEFI に切り替えが必要）" : "分かりません");
-            chk("セキュアブート", sb != null ? (bool?)(Convert.ToInt32(sb) == 1) : (bool?)null, "オン", sb == null ? "分かりません" : "オフ（対応していれば BIOS でオンにできます）");
+            chk("セキュアブート", sb != null ? Convert.ToInt32(sb) == 1 : (bool?)null, "オン", sb == null ? "分かりません" : "オフ（対応していれば BIOS でオンにできます）");
             // 4L << 30 = 4,294,967,296 bytes against the DIMM sum. The OS-visible fallback uses
             // the lower fixed bar of 3,670,016,000 bytes.
             chk("メモリ", totalB > 0 ? (totalB >= 4L << 30) : (ms.total >= 3670016000UL), "4 GB 以上", "4 GB 未満");
